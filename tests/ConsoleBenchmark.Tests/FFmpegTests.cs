@@ -29,15 +29,22 @@ namespace ConsoleBenchmark.Tests
 
             Assert.Equal(new[] { "input/my_clip.mp4" }, Directory.GetFiles("input"));
             Assert.Equal("100", printed.ToString().Trim().Split('\n').Last().Trim());
-            var records = Directory.GetFiles("json/FFmpegDefault").Select(f => JObject.Parse(File.ReadAllText(f))).ToList();
-            Assert.Equal(new[] { "/1", "/5", "/70", "500/1", "500/5", "500/70" },
-                records.Select(r => $"{r["resolution"]}/{r["bitrate"]}").OrderBy(s => s, StringComparer.Ordinal));
-            Assert.All(records, r =>
+            foreach (var (type, encoder) in new[] { ("FFmpegDefault", "h264"), ("FFmpegNvidia", "h264_nvenc"), ("FFmpegDefaultGPU", "h264") })
             {
-                Assert.Equal("input/my_clip.mp4", (string)r["input"]);
-                Assert.Equal("h264", (string)r["encoder"]);
-                Assert.True((long)r["fileSize"] > 0);
-            });
+                var records = Directory.GetFiles(Path.Combine("json", type)).Select(f => JObject.Parse(File.ReadAllText(f))).ToList();
+                Assert.Equal(new[] { "/1", "/5", "/70", "500/1", "500/5", "500/70" },
+                    records.Select(r => $"{r["resolution"]}/{r["bitrate"]}").OrderBy(s => s, StringComparer.Ordinal));
+                Assert.All(records, r =>
+                {
+                    Assert.Equal("input/my_clip.mp4", (string)r["input"]);
+                    Assert.Equal(encoder, (string)r["encoder"]);
+                    Assert.True((long)r["fileSize"] > 0);
+                    Assert.InRange((double)r["vmaf"], 0, 100);
+                });
+            }
+            var upscaled = Directory.GetFiles(".", "*-upscaled.mp4");
+            Assert.Equal(9, upscaled.Length);
+            Assert.All(upscaled, f => Assert.Equal("1280x720", WorkFolder.Size(f)));
         }
 
         [Theory]
@@ -64,6 +71,15 @@ namespace ConsoleBenchmark.Tests
 
             Assert.Empty(Directory.GetFiles("FFmpegDefault"));
             Assert.Single(Directory.GetFiles("json/FFmpegDefault"));
+        }
+
+        [Fact]
+        public void CompareVmafIsMinusOneWithoutCompressedVideo()
+        {
+            using var folder = new WorkFolder();
+            WorkFolder.Video("input/clip.mp4", "320x240");
+
+            Assert.Equal(-1, FFmpeg.CompareVmaf("ffmpeg", "input/clip.mp4", "missing.mp4"));
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.CompilerServices;
 
 namespace ConsoleBenchmark.Tests
 {
@@ -15,12 +16,13 @@ namespace ConsoleBenchmark.Tests
         public WorkFolder()
         {
             Directory.CreateDirectory(Path.Combine(path, "input"));
-            Directory.CreateDirectory(Path.Combine(path, "ffmpeg"));
-            File.CreateSymbolicLink(Path.Combine(path, "ffmpeg", "ffmpeg"), "/usr/bin/ffmpeg");
-            File.CreateSymbolicLink(Path.Combine(path, "ffmpeg", "ffprobe"), "/usr/bin/ffprobe");
+            Directory.CreateSymbolicLink(Path.Combine(path, "ffmpeg"), Stubs());
             Directory.SetCurrentDirectory(path);
             FFmpeg.FFmpegVmafPath = "ffmpeg";
         }
+
+        private static string Stubs([CallerFilePath] string source = "")
+            => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source), "..", "..", "stubs", "ffmpeg"));
 
         /// <summary>
         /// Makes a one second test video of the given size.
