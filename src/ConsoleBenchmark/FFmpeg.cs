@@ -132,7 +132,7 @@ namespace ConsoleBenchmark
             var jsonOuput = "json";
             Directory.CreateDirectory(Path.Combine(jsonOuput, type));
 
-            var size = new FileInfo(output).Length;
+            var size = File.Exists(output) ? new FileInfo(output).Length : 0; //a failed encode may leave no file
 
             SaveArgumentsInJsonFile(Path.Combine(jsonOuput, type, $"{num}.json"), new
             {

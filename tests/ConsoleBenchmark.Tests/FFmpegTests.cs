@@ -74,12 +74,16 @@ namespace ConsoleBenchmark.Tests
         }
 
         [Fact]
-        public void CompareVmafIsMinusOneWithoutCompressedVideo()
+        public void FailedEncodeIsRecordedWithNoSizeAndVmafMinusOne()
         {
             using var folder = new WorkFolder();
             WorkFolder.Video("input/clip.mp4", "320x240");
 
-            Assert.Equal(-1, FFmpeg.CompareVmaf("ffmpeg", "input/clip.mp4", "missing.mp4"));
+            FFmpeg.TransCodeDefaultFFmpeg("ffmpeg", "input/clip.mp4", "no_such_encoder", "1", "mp4", "");
+
+            var record = JObject.Parse(File.ReadAllText(Directory.GetFiles("json/FFmpegDefault").Single()));
+            Assert.Equal(0, (long)record["fileSize"]);
+            Assert.Equal(-1, (double)record["vmaf"]);
         }
     }
 }
