@@ -10,9 +10,9 @@ namespace ConsoleBenchmark
 
         static string OutputFormat = "mp4";
         static string DefaultEncoder = "h264";
-        static string HardwareExceleratorText = "h264_nvenc";
+        static string HardwareAcceleratorText = "h264_nvenc";
         static string _FFmpegPath = "ffmpeg";
-        static string _FFmpegNnidiaPath = "ffmpeg";
+        static string _FFmpegNvidiaPath = "ffmpeg";
         
         static void Main(string[] args)
         {
@@ -28,7 +28,7 @@ namespace ConsoleBenchmark
             _BenchmarkAll("500", "1");
         }
 
-        private static void _BenchmarkAll(string ResolutionTextbox, string BitrateText)
+        private static void _BenchmarkAll(string ResolutionText, string BitrateText)
         {
             var files = Directory.GetFiles("input"); //get all video files in directory
 
@@ -50,7 +50,7 @@ namespace ConsoleBenchmark
             var totalTime = TimeSpan.Zero;
             foreach (var item in files)
             {
-                var time = FFmpeg.TransCodeDefaultFFmpeg(_FFmpegPath, item, DefaultEncoder, BitrateText, OutputFormat, ResolutionTextbox);
+                var time = FFmpeg.TransCodeDefaultFFmpeg(_FFmpegPath, item, DefaultEncoder, BitrateText, OutputFormat, ResolutionText);
 
                 progress += OneStep;
                 Console.WriteLine(progress);
@@ -63,7 +63,7 @@ namespace ConsoleBenchmark
             totalTime = TimeSpan.Zero;
             foreach (var item in files)
             {
-                var time = FFmpeg.TranscodeGPUAccelerated(_FFmpegNnidiaPath, item, HardwareExceleratorText, BitrateText, OutputFormat, ResolutionTextbox);
+                var time = FFmpeg.TranscodeGPUAccelerated(_FFmpegNvidiaPath, item, HardwareAcceleratorText, BitrateText, OutputFormat, ResolutionText);
 
                 progress += OneStep;
                 Console.WriteLine(progress);
@@ -74,7 +74,7 @@ namespace ConsoleBenchmark
             totalTime = TimeSpan.Zero;
             foreach (var item in files)
             {
-                var time = FFmpeg.TranscodeGPUDefault(_FFmpegPath, item, DefaultEncoder, BitrateText, OutputFormat, ResolutionTextbox);
+                var time = FFmpeg.TranscodeGPUDefault(_FFmpegPath, item, DefaultEncoder, BitrateText, OutputFormat, ResolutionText);
 
                 progress += OneStep;
                 Console.WriteLine(progress);
