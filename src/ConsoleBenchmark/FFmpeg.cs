@@ -129,12 +129,12 @@ namespace ConsoleBenchmark
 
             var vmafResult = CompareVmaf(FFmpegVmafPath, input, result);
 
-            var jsonOuput = "json";
-            Directory.CreateDirectory(Path.Combine(jsonOuput, type));
+            var jsonOutput = "json";
+            Directory.CreateDirectory(Path.Combine(jsonOutput, type));
 
             var size = File.Exists(output) ? new FileInfo(output).Length : 0; //a failed encode may leave no file
 
-            SaveArgumentsInJsonFile(Path.Combine(jsonOuput, type, $"{num}.json"), new
+            SaveArgumentsInJsonFile(Path.Combine(jsonOutput, type, $"{num}.json"), new
             {
                 ffmpegPath = ffmpegPath,
                 input = input,
@@ -163,12 +163,12 @@ namespace ConsoleBenchmark
 
             int res = int.Parse(resolution);
 
-            var resUlt = GetResolution(input);
+            var inputResolution = GetResolution(input);
 
-            var widtPlusHeight = resUlt.Split("x");
+            var widthAndHeight = inputResolution.Split("x");
 
-            int width = int.Parse(widtPlusHeight[0]);
-            int height = int.Parse(widtPlusHeight[1]);
+            int width = int.Parse(widthAndHeight[0]);
+            int height = int.Parse(widthAndHeight[1]);
 
             if (width > height) //it is horizontal
             {
@@ -190,7 +190,7 @@ namespace ConsoleBenchmark
             }
         }
 
-        public static TimeSpan TransCodeDefaultFFmpeg(string ffmpegPath, string input, string encoder, string bitrate, string outputFormat, string resolution)
+        public static TimeSpan TranscodeDefaultFFmpeg(string ffmpegPath, string input, string encoder, string bitrate, string outputFormat, string resolution)
         {
             string type = "FFmpegDefault";
 

@@ -50,7 +50,7 @@ namespace ConsoleBenchmark
             var totalTime = TimeSpan.Zero;
             foreach (var item in files)
             {
-                var time = FFmpeg.TransCodeDefaultFFmpeg(_FFmpegPath, item, DefaultEncoder, BitrateText, OutputFormat, ResolutionText);
+                var time = FFmpeg.TranscodeDefaultFFmpeg(_FFmpegPath, item, DefaultEncoder, BitrateText, OutputFormat, ResolutionText);
 
                 progress += OneStep;
                 Console.WriteLine(progress);

@@ -55,7 +55,7 @@ namespace ConsoleBenchmark.Tests
             using var folder = new WorkFolder();
             WorkFolder.Video("input/clip.mp4", size);
 
-            FFmpeg.TransCodeDefaultFFmpeg("ffmpeg", "input/clip.mp4", "h264", "1", "mp4", "500");
+            FFmpeg.TranscodeDefaultFFmpeg("ffmpeg", "input/clip.mp4", "h264", "1", "mp4", "500");
 
             Assert.Equal(expected, WorkFolder.Size(Directory.GetFiles("FFmpegDefault").Single()));
         }
@@ -65,7 +65,7 @@ namespace ConsoleBenchmark.Tests
         {
             using var folder = new WorkFolder();
             WorkFolder.Video("input/clip.mp4", "320x240");
-            FFmpeg.TransCodeDefaultFFmpeg("ffmpeg", "input/clip.mp4", "h264", "1", "mp4", "");
+            FFmpeg.TranscodeDefaultFFmpeg("ffmpeg", "input/clip.mp4", "h264", "1", "mp4", "");
 
             FFmpeg.DeleteAllResults();
 
@@ -79,7 +79,7 @@ namespace ConsoleBenchmark.Tests
             using var folder = new WorkFolder();
             WorkFolder.Video("input/clip.mp4", "320x240");
 
-            FFmpeg.TransCodeDefaultFFmpeg("ffmpeg", "input/clip.mp4", "no_such_encoder", "1", "mp4", "");
+            FFmpeg.TranscodeDefaultFFmpeg("ffmpeg", "input/clip.mp4", "no_such_encoder", "1", "mp4", "");
 
             var record = JObject.Parse(File.ReadAllText(Directory.GetFiles("json/FFmpegDefault").Single()));
             Assert.Equal(0, (long)record["fileSize"]);
