@@ -123,7 +123,7 @@ namespace ConsoleBenchmark
             {
                 string upscale = $"{num}-upscaled.{outputFormat}";
                 string res = GetResolution(input);
-                var output2 = RunCmd($@"{Path.Combine(FFmpegVmafPath, "ffmpeg.exe")}", $"-i {output} -vf scale={res}:flags=lanczos {upscale}");
+                RunCmd($@"{Path.Combine(FFmpegVmafPath, "ffmpeg.exe")}", $"-i {output} -vf scale={res}:flags=lanczos {upscale}");
                 result = upscale;
             }
 
